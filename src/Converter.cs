@@ -92,12 +92,6 @@ namespace SELRETOR.SFConverter
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
             ThreadParams threadParams = (ThreadParams)e.Argument;
-            if (bDisplaySplash)
-            {
-                frmSplash Splash = new frmSplash(threadParams.parent);
-                Splash.Show(new WindowWrapper(threadParams.parent));
-                Splash.Update();
-            }
             // The ResultType stored here is what the completed handler casts back from e.Result.
             e.Result = Run(threadParams.inFile, threadParams.outFile);
         }
@@ -693,6 +687,13 @@ namespace SELRETOR.SFConverter
             this.bDisplaySplash = bDisplaySplash;
             this.bDisplayResultDialog = bDisplayResultsDialog;
             this.parent = parent;
+            // The splash belongs to the caller's thread, which closes it when the work completes.
+            if (bDisplaySplash)
+            {
+                Splash = new frmSplash(threadParams.parent);
+                Splash.Show(new WindowWrapper(threadParams.parent));
+                Splash.Update();
+            }
             backgroundWorker1.RunWorkerAsync(threadParams);
             
         }
@@ -769,8 +770,8 @@ namespace SELRETOR.SFConverter
         }
 
         /// <summary>
-        /// Returns ProcessError unless the converter exits with 0 and the input type is exactly
-        /// RubyOnly or RubyAndTestData. A combined flag value or -1 also stays ProcessError.
+        /// Returns ProcessError unless the converter exits with 0 and the input type is RubyOnly
+        /// or RubyAndTestData. InputRuby or InputError also stays ProcessError.
         /// </summary>
         public ResultType Run(string inFile, string outFile = "")
         {

@@ -207,8 +207,9 @@ namespace SELRETOR.SFConverter
                         splashForm = new frmSplash(parent);
                         splashForm.Show(new WindowWrapper(parent));
                         // Forces the splash to paint now, because Run blocks the UI thread and no
-                        // messages are pumped until it returns.
+                        // messages are pumped until it returns. Mono paints it only while pumping.
                         splashForm.Update();
+                        Application.DoEvents();
                     }
 
                     //Run conversion process using converter object.
@@ -226,7 +227,7 @@ namespace SELRETOR.SFConverter
                     }
                     // Both success kinds return 0 and capture the script. Any other non-error
                     // result leaves the return value at -1 but can still show the results dialog.
-                    if (result == ResultType.Success || result == ResultType.SuccessRubyAndTestData)
+                    if (result == ResultType.SuccessRuby || result == ResultType.SuccessRubyAndTestData)
                     {
                         conversionResult = 0;
                         // Stored in a static field, so GetOutputScript returns the result of the
