@@ -33,6 +33,7 @@ namespace SELRETOR.SFConverter.Example
             window.Shown += (sender, e) =>
             {
                 string copy = SFConverter.CreateInputFile(values[0], cid, cidver);
+                // Ends the line on which the library wrote "CreateInputFile".
                 Console.WriteLine();
                 Console.WriteLine(copy);
                 if (args.Contains("--async"))
