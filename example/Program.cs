@@ -25,11 +25,6 @@ namespace SELRETOR.SFConverter.Example
             bool results = args.Contains("--results");
 
             Form window = new Form() { Text = "SFConverter example host" };
-            // RunAsync's completion raises its errors on this window's thread.
-            Application.ThreadException += (sender, e) =>
-            {
-                Console.WriteLine("ErrorNumber {0}: {1}", e.Exception.Data["ErrorNumber"], e.Exception.Data["ErrorMessage"]);
-            };
             window.Shown += (sender, e) =>
             {
                 string copy = SFConverter.CreateInputFile(values[0], cid, cidver);

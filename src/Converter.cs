@@ -69,12 +69,11 @@ namespace SELRETOR.SFConverter
                 // executable's, so the installer keys are read from the file next to the DLL.
                 Config = ConfigurationManager.OpenExeConfiguration(this.GetType().Assembly.Location);
                 ConfigSettings = (AppSettingsSection)Config.GetSection("appSettings");
-
-                InitializeBackgroundWorker();
             }
             catch
             {
             }
+            InitializeBackgroundWorker();
         }
 
         private void InitializeBackgroundWorker()
@@ -105,22 +104,20 @@ namespace SELRETOR.SFConverter
             {
                 Splash.Close();
             }
-            // If DoWork threw, reading e.Result raises the stored exception again. The cast
-            // therefore runs before the e.Error check is reached.
-            ResultType resultType = (ResultType)e.Result;
+            // If DoWork threw, reading e.Result raises the stored exception again, so the e.Error
+            // check comes first and ends the handler.
             if (e.Error != null)
             {
                 MessageBox.Show(e.Error.Message);
+                return;
             }
+            ResultType resultType = (ResultType)e.Result;
 
-            // This exception is thrown from an event handler, so it surfaces on the UI thread
-            // rather than to the caller of RunAsync. Callers read "ErrorNumber" and "ErrorMessage"
-            // from Data.
+            // An exception thrown from this event handler would not reach the caller of RunAsync,
+            // so the error is shown in a message box, as ConvertForm shows it.
             if (resultType == ResultType.ProcessError)
             {
-                throw new Exception()
-                { Data = { { "ErrorNumber", 20 },
-                           { "ErrorMessage", "There was an error running the conversion tool." } } };
+                MessageBox.Show("There was an error running the conversion tool.");
             }
             else
             {
@@ -128,6 +125,7 @@ namespace SELRETOR.SFConverter
                 {
                     frmResults frmresult = new frmResults(parent, OutFile,resultType );
                     frmresult.ShowDialog(new WindowWrapper(parent));
+                    frmresult.Dispose();
                 }
             }
         }
@@ -611,7 +609,7 @@ namespace SELRETOR.SFConverter
                     {
                         // Assumes that all associated test files will be
                         // prefixed with "test_" and end with ".dat"
-                        Regex rg = new Regex(@"(test_)[0-9]+_" + fileNameMinusExt.ToLower() + @"\.dat");
+                        Regex rg = new Regex(@"(test_)[0-9]+_" + Regex.Escape(fileNameMinusExt.ToLower()) + @"\.dat");
                         int count = 0;
                         foreach (string file in testFiles)
                         {

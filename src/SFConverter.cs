@@ -19,6 +19,7 @@ namespace SELRETOR.SFConverter
             Console.Write("CreateInputFile");
             // Must be hooked before Converter is first touched so that Ionic.Zip can be loaded
             // from the embedded resources.
+            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(Resolver);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Resolver);
             return Converter.CreateInputFile(inFile, cid_val, cidver_val);
         }
@@ -56,6 +57,7 @@ namespace SELRETOR.SFConverter
             {
                 // Registered before the Converter is constructed so that its dependencies resolve
                 // from the embedded resources.
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(Resolver);
                 AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Resolver); 
                 converter = new Converter();
                 string installerPath;
@@ -244,6 +246,7 @@ namespace SELRETOR.SFConverter
                     {
                         frmResults resultsForm = new frmResults(parent, converter.OutFile, result);
                         resultsForm.ShowDialog(new WindowWrapper(parent));
+                        resultsForm.Dispose();
                     }
                 }
                 else

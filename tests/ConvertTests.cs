@@ -90,6 +90,13 @@ namespace SELRETOR.SFConverter.Tests
                 Assert.Equal(new[] { "test_1_Form.dat" }, ZipFile.Read(ms).EntryFileNames);
             }
             Assert.Equal("", SFConverter.CreateInputFile(folder + "/Missing.zip"));
+            Host.Package(folder + "/Form (1).zip", null, "doc.rb", "x = 1\n");
+            Directory.CreateDirectory(folder + "/test_Form (1)");
+            File.WriteAllText(folder + "/test_Form (1)/test_1_Form (1).dat", "data");
+            using (ZipFile zip = ZipFile.Read(SFConverter.CreateInputFile(folder + "/Form (1).zip")))
+            {
+                Assert.Contains("test_Form (1).zip", zip.EntryFileNames);
+            }
         }
     }
 }
