@@ -561,7 +561,7 @@ namespace SELRETOR.SFConverter
                 {
 
                     byte[] doc_xml = null;
-                    MemoryStream portGenStream = new MemoryStream();
+                    MemoryStream docXmlStream = new MemoryStream();
                     try
                     {
 
@@ -581,8 +581,8 @@ namespace SELRETOR.SFConverter
                                     bPassword = true;
                                     e.Password = "ZIP_PASSWORD_PLACEHOLDER";
                                 }
-                                e.Extract(portGenStream);
-                                doc_xml = portGenStream.ToArray();
+                                e.Extract(docXmlStream);
+                                doc_xml = docXmlStream.ToArray();
                                 // The archive is only rewritten when every requested identifier
                                 // was filled in.
                                 if (InjectCompanyIdentifier(ref doc_xml, cid_val, cidver_val))
@@ -712,7 +712,7 @@ namespace SELRETOR.SFConverter
                         zip1.CompressionLevel = CompressionLevel.BestCompression;
                         // Whether the whole archive is encrypted is judged from its first entry.
                         // doc.js then gets the same weak encryption and password.
-                        if (((zip1.Entries.Count > 0) ? zip1.Entries.ElementAt(0).Encryption == EncryptionAlgorithm.PkzipWeak : false))
+                        if (zip1.Entries.Count > 0 && zip1.Entries.ElementAt(0).Encryption == EncryptionAlgorithm.PkzipWeak)
                         {
                             zip1.Password = "ZIP_PASSWORD_PLACEHOLDER";
                             zip1.Encryption = EncryptionAlgorithm.PkzipWeak;
@@ -902,7 +902,7 @@ namespace SELRETOR.SFConverter
 
         /// <summary>
         /// Entries set bit flags: doc.rb sets RubyOnly and test_ entries set RubyAndTestData, so a
-        /// package with both gets the two values OR-ed. An unreadable archive gives -1.
+        /// package with both gets the two values OR-ed. An unreadable archive gives InputError.
         /// </summary>
         public InputFileType GetInputFileType(string inFile)
         {
@@ -922,7 +922,7 @@ namespace SELRETOR.SFConverter
             }
             catch
             {
-                fileType = -1;
+                fileType = (Int32)InputFileType.InputError;
             }
             return (InputFileType)fileType;
 
