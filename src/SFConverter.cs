@@ -65,7 +65,6 @@ namespace SELRETOR.SFConverter
                 //If no NodeJS is found or the wrong version is found, then offer to install NodeJS.
                 string curNodeJSVersion = "";
                 string nodePath = converter.GetNodeJSPath();
-                curNodeJSVersion = "";
                 if (nodePath != "")
                 {
                     curNodeJSVersion = converter.GetNodeJSVersion();
@@ -104,7 +103,7 @@ namespace SELRETOR.SFConverter
                         {
                             if (installerPath.Length == 0)
                             {
-                                throw new Exception() { Data = { { "ErrorNumber", 10 }, { "ErrorMessage", string.Format("NodeJS Installer could not be found.") } } };
+                                throw new Exception() { Data = { { "ErrorNumber", 10 }, { "ErrorMessage", "NodeJS Installer could not be found." } } };
                             }
                             else
                             {
@@ -122,7 +121,6 @@ namespace SELRETOR.SFConverter
                 //If no Ruby is found or the wrong version is found, then offer to install Ruby.
                 string curRubyVersion = "";
                 string rubyPath = converter.GetRubyPath();
-                curRubyVersion = "";
                 if (rubyPath != "")
                 {
                     curRubyVersion = converter.GetRubyVersion();
@@ -164,7 +162,7 @@ namespace SELRETOR.SFConverter
                         {
                             if (installerPath.Length == 0)
                             {
-                                throw new Exception() { Data = { { "ErrorNumber", 10 }, { "ErrorMessage", string.Format("Ruby Installer could not be found.") } } };
+                                throw new Exception() { Data = { { "ErrorNumber", 10 }, { "ErrorMessage", "Ruby Installer could not be found." } } };
                             }
                             else
                             {
