@@ -744,7 +744,6 @@ namespace SELRETOR.SFConverter
         {
             try
             {
-                FileInfo fi = new FileInfo(outFile);
                 using (ZipFile zip1 = ZipFile.Read(outFile))
                 {
                     IEnumerable<ZipEntry> jsEntries = from e in zip1.Entries where e.FileName.StartsWith("web/") select e;
@@ -1011,7 +1010,6 @@ namespace SELRETOR.SFConverter
             if (InstallPath.Count > 0)
                 return InstallPath;
 
-            uninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             InstallPath = ExistsInSubKey(Registry.LocalMachine, uninstallKey, "DisplayName", nameOfAppToFind);
             if (InstallPath.Count > 0)
                 return InstallPath;
